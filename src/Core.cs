@@ -1,14 +1,11 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Skills;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
