@@ -13,6 +13,7 @@ namespace MonoMod.RuntimeDetour.HookGen
         private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour.HookGen");
         private static readonly Dictionary<MethodBase, List<Delegate>> hooks = new Dictionary<MethodBase, List<Delegate>>();
         private static readonly MethodInfo prefix = typeof(HookEndpointManager).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic);
+        private static readonly MethodInfo call = typeof(HookEndpointManager).GetMethod(nameof(Call), BindingFlags.Static | BindingFlags.NonPublic);
         [ThreadStatic] private static bool runningOriginal;
 
         public static void Add(MethodBase method, Delegate hookDelegate)
@@ -57,7 +58,6 @@ namespace MonoMod.RuntimeDetour.HookGen
             Delegate hook = hooks[method][index];
             Type origType = hook.GetType().GetMethod("Invoke").GetParameters()[0].ParameterType;
             ParameterExpression self = Expression.Parameter(origType.GetMethod("Invoke").GetParameters()[0].ParameterType);
-            MethodInfo call = typeof(HookEndpointManager).GetMethod(nameof(Call), BindingFlags.Static | BindingFlags.NonPublic);
             Delegate orig = Expression.Lambda(origType, Expression.Call(call, Expression.Constant(method), Expression.Constant(index - 1), self), self).Compile();
             hook.DynamicInvoke(orig, instance);
         }
