@@ -19,6 +19,13 @@ public class ZeldaSkinTests
         ContentManager.unlockableDefs = Array.Empty<UnlockableDef>();
     }
 
+    private static GameObject Railgunner(Transform modelTransform)
+    {
+        GameObject body = new GameObject("RailgunnerBody");
+        body.AddComponent<ModelLocator>().modelTransform = modelTransform;
+        return body;
+    }
+
     private static SkinDef[] Skins(GameObject body) => body.GetComponent<ModelLocator>().modelTransform.GetComponent<ModelSkinController>().skins;
 
     [Fact]
@@ -92,16 +99,12 @@ public class ZeldaSkinTests
     [Fact]
     public void BrokenModelsAreReported()
     {
-        GameObject noSkinController = new GameObject("RailgunnerBody");
-        noSkinController.AddComponent<ModelLocator>().modelTransform = new GameObject("mdlRailGunner").transform;
-        Host.Run(noSkinController);
+        Host.Run(Railgunner(new GameObject("mdlRailGunner").transform));
         Assert.Contains("skin to \"RailgunnerBody\" because it doesn't have \"ModelSkinController\" component", log.ToString());
 
         log.GetStringBuilder().Clear();
         BodyCatalog.availability = default;
-        GameObject noModel = new GameObject("RailgunnerBody");
-        noModel.AddComponent<ModelLocator>();
-        Host.Run(noModel);
+        Host.Run(Railgunner(null));
         Assert.Contains("[Warning:ZeldaSkin] Failed to add \"New Skin Definition\" skin to \"RailgunnerBody\"" + Environment.NewLine +
             "[Error  :ZeldaSkin] System.NullReferenceException", log.ToString());
     }
@@ -109,11 +112,10 @@ public class ZeldaSkinTests
     [Fact]
     public void FailingFieldIsNamedAndNoSkinAdded()
     {
-        GameObject body = new GameObject("RailgunnerBody");
         GameObject model = new GameObject("mdlRailGunner");
         SkinDef[] gameSkins = { new SkinDef(), new SkinDef() };
         model.AddComponent<ModelSkinController>().skins = gameSkins;
-        body.AddComponent<ModelLocator>().modelTransform = model.transform;
+        GameObject body = Railgunner(model.transform);
         Host.Run(body);
         Assert.Equal(2, log.ToString().Split("Field causing issue: Game Object Activations").Length - 1);
         Assert.Contains("[Error  :ZeldaSkin] System.IndexOutOfRangeException", log.ToString());
